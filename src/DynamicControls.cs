@@ -29,7 +29,7 @@ public static class DynamicControls
         public ContainerWidget MovePad, MoveRectangle, MoveButtons;
     }
 
-    static readonly Dictionary<ComponentGui, State> States = new();
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ComponentGui, State> States = new();
     static bool Enabled => DynamicControlsMod.DynamicEnabled;
 
     /// <summary>
@@ -52,7 +52,7 @@ public static class DynamicControls
     {
         // This runs on every GUI update, so the guard makes sure the overlay is created and added
         // only once per GUI.
-        if (States.ContainsKey(gui)) return;
+        if (States.TryGetValue(gui, out _)) return;
         var state = new State
         {
             MovePad = gui.ControlsContainerWidget.Children.Find<Game.ContainerWidget>("MovePadContainer", true),

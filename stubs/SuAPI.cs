@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Runtime.CompilerServices;
 using Game;
 
 namespace SuAPI;
@@ -75,9 +76,10 @@ public sealed class ModLoader : IModEventBus, IModInjector
     /// <summary>A registered factory, with the extension it made for each host object.</summary>
     sealed class Registration(Type type, string screenName, Func<object, object> factory)
     {
-        readonly Dictionary<object, object> m_extensions = new(ReferenceEqualityComparer.Instance);
+        // Held weakly, as the host drops an object's extensions with the object.
+        readonly ConditionalWeakTable<object, object> m_extensions = new();
         public bool Serves(object host) => type.IsInstanceOfType(host) && (screenName == null || ((Screen)host).Name == screenName);
-        public object ExtensionFor(object host) => m_extensions.TryGetValue(host, out var extension) ? extension : m_extensions[host] = factory(host);
+        public object ExtensionFor(object host) => m_extensions.GetValue(host, h => factory(h));
     }
 
     readonly List<Registration> m_registrations = [];

@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Engine.Input;
 using Game;
 using SurvivalcraftDynamicMod;
@@ -42,6 +44,9 @@ public class JoystickTests : ModTest
     public void OverlayReplacesTheMoveControlsAndFollowsTheFinger()
     {
         Load("dynamic");
+        var left = GuiPlayedOnce();
+        GC.Collect(); GC.WaitForPendingFinalizers();
+        Assert.False(left.IsAlive);
         var hidden = new Widget[] { Control<ContainerWidget>("MovePadContainer"), Control<ContainerWidget>("MoveRectangleContainer"), Control<ContainerWidget>("MoveButtonsContainer"), Gui.MoveRoseWidget };
         foreach (var widget in hidden) widget.IsVisible = true;
         Frame(Touch(Pressed, 200, 400));
@@ -68,6 +73,15 @@ public class JoystickTests : ModTest
         Mod.OnUnload();
         Frame();
         Assert.False(Control<CanvasWidget>("DynamicJoystickOverlay").IsVisible);
+    }
+
+    /// <summary>A GUI that got its overlay and was then left, as when a world is left for another.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    WeakReference GuiPlayedOnce()
+    {
+        var gui = new ComponentGui(new Vector2(1280, 720), 1);
+        Program.Frame(gui, new ComponentInput(gui), Screen, []);
+        return new WeakReference(gui);
     }
 
     [Fact]
