@@ -45,9 +45,8 @@ public sealed class RightViewTouchTracker
         if (FingerId == null) return null;
 
         bool seen = false;
-        foreach (var t in touches)
+        foreach (var touch in touches)
         {
-            var touch = t;
             if (touch.Id != FingerId.Value) continue;
             seen = true; _missingFrames = 0;
             if (touch.State == TouchLocationState.Pressed) break;
